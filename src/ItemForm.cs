@@ -96,10 +96,6 @@ namespace PhidgetLauncher
 			//ダイアログが開いたとき
 			if(openFileDialog.ShowDialog() == DialogResult.OK)
 			{
-				// The browse buttons have DialogResult OK, which would close this form; resetting
-				// to None keeps it open.
-				this.DialogResult = DialogResult.None;
-
 				//ファイル名を取得できたとき
 				if(openFileDialog.FileName != "")
 				{
@@ -109,8 +105,6 @@ namespace PhidgetLauncher
 				}
 			}
 
-			// Also reset on cancel, since the button click alone would close the form.
-			this.DialogResult = DialogResult.None;
 			return false;
 		}
 
@@ -133,8 +127,6 @@ namespace PhidgetLauncher
 			//ダイアログが開いたとき
 			if(openFileDialog.ShowDialog() == DialogResult.OK)
 			{
-				this.DialogResult = DialogResult.None;
-
 				//ファイル名を取得できたとき
 				//ファイル名を返して成功を返す
 				if(openFileDialog.FileNames.Length > 0)
@@ -144,7 +136,6 @@ namespace PhidgetLauncher
 				}
 			}
 
-			this.DialogResult = DialogResult.None;
 			return false;
 		}
 
@@ -334,7 +325,6 @@ namespace PhidgetLauncher
 			// 
 			// buttonFileDialog1
 			// 
-			this.buttonFileDialog1.DialogResult = System.Windows.Forms.DialogResult.OK;
 			this.buttonFileDialog1.Location = new System.Drawing.Point(248, 24);
 			this.buttonFileDialog1.Name = "buttonFileDialog1";
 			this.buttonFileDialog1.Size = new System.Drawing.Size(56, 23);
@@ -344,7 +334,6 @@ namespace PhidgetLauncher
 			// 
 			// buttonFileDialog2
 			// 
-			this.buttonFileDialog2.DialogResult = System.Windows.Forms.DialogResult.OK;
 			this.buttonFileDialog2.Location = new System.Drawing.Point(248, 64);
 			this.buttonFileDialog2.Name = "buttonFileDialog2";
 			this.buttonFileDialog2.Size = new System.Drawing.Size(56, 23);
@@ -394,7 +383,6 @@ namespace PhidgetLauncher
 			// 
 			// buttonFileDialog3
 			// 
-			this.buttonFileDialog3.DialogResult = System.Windows.Forms.DialogResult.OK;
 			this.buttonFileDialog3.Location = new System.Drawing.Point(248, 24);
 			this.buttonFileDialog3.Name = "buttonFileDialog3";
 			this.buttonFileDialog3.Size = new System.Drawing.Size(56, 23);
@@ -428,7 +416,6 @@ namespace PhidgetLauncher
 			// 
 			// buttonFileDialog4
 			// 
-			this.buttonFileDialog4.DialogResult = System.Windows.Forms.DialogResult.OK;
 			this.buttonFileDialog4.Location = new System.Drawing.Point(248, 64);
 			this.buttonFileDialog4.Name = "buttonFileDialog4";
 			this.buttonFileDialog4.Size = new System.Drawing.Size(56, 23);

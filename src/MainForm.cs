@@ -163,9 +163,14 @@ namespace PhidgetLauncher
 			}
 			finally
 			{
-				// Any process ever started stays in extProcess, so every later abort of this
-				// thread calls Kill on it.
-				if (extProcess != null) extProcess.Kill();
+				// Kill throws for a program that has already exited or never started.
+				try
+				{
+					if (extProcess != null) extProcess.Kill();
+				}
+				catch (InvalidOperationException)
+				{
+				}
 
 				// Processが停止してもThreadは生きている．
 				// 強制的にThreadを終了させる．
@@ -652,9 +657,11 @@ namespace PhidgetLauncher
 		}
 		public void PrintMessage(string m, params object[] args)
 		{
-			// The log is cleared once it passes 10000 characters; new lines are put on top.
-			if(textBoxMessage.TextLength>TEXTBOX_CNT_MAX) textBoxMessage.Clear();
-			textBoxMessage.Text = string.Format(m, args) + "\r\n" + textBoxMessage.Text;
+			message = string.Format(m, args);
+			// Invoke marshals the update to the UI thread; without the window's handle (from the
+			// constructor, or once the window is closed) the update runs here.
+			if(InvokeRequired && IsHandleCreated) Invoke(new EventHandler(this.TextBoxMessageUpdate));
+			else TextBoxMessageUpdate(this, EventArgs.Empty);
 		}
 
 		public void PrintDebug(string m,  params object[] args)
@@ -680,6 +687,8 @@ namespace PhidgetLauncher
 		{
 			lock(this)
 			{
+				// The log is cleared once it passes 10000 characters; new lines are put on top.
+				if(textBoxMessage.TextLength>TEXTBOX_CNT_MAX) textBoxMessage.Clear();
 				textBoxMessage.Text = message + "\r\n" + textBoxMessage.Text;
 			}
 			textBoxMessage.Update();
