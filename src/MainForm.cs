@@ -657,11 +657,15 @@ namespace PhidgetLauncher
 		}
 		public void PrintMessage(string m, params object[] args)
 		{
+			// From another thread, Invoke runs this again on the UI thread; without the window's
+			// handle (from the constructor, or once the window is closed) the log is written here.
+			if(InvokeRequired && IsHandleCreated)
+			{
+				Invoke(new MethodInvoker(delegate { PrintMessage(m, args); }));
+				return;
+			}
 			message = string.Format(m, args);
-			// Invoke marshals the update to the UI thread; without the window's handle (from the
-			// constructor, or once the window is closed) the update runs here.
-			if(InvokeRequired && IsHandleCreated) Invoke(new EventHandler(this.TextBoxMessageUpdate));
-			else TextBoxMessageUpdate(this, EventArgs.Empty);
+			TextBoxMessageUpdate(this, EventArgs.Empty);
 		}
 
 		public void PrintDebug(string m,  params object[] args)
