@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
@@ -33,9 +32,8 @@ namespace PhidgetLauncher.Tests
 		/// <summary>Waits for the count-th line of name.out and returns it as pid and arguments.</summary>
 		string[] Started(string name, int count)
 		{
-			string path = Path.Combine(dir, name + ".out");
-			Assert.True(Ui.WaitFor(() => File.Exists(path) && File.ReadAllLines(path).Length >= count), name + " started");
-			return File.ReadAllLines(path)[count - 1].Split(new[] { ' ' }, 2);
+			Assert.True(Ui.WaitFor(() => Lines(name) >= count), name + " started");
+			return File.ReadAllLines(Path.Combine(dir, name + ".out"))[count - 1].Split(new[] { ' ' }, 2);
 		}
 
 		int Lines(string name)

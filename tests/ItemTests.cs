@@ -23,11 +23,6 @@ namespace PhidgetLauncher.Tests
 			timer.Start();
 		}
 
-		static T Find<T>(Form form, string name) where T : Control
-		{
-			return (T)form.Controls.Find(name, true)[0];
-		}
-
 		[Fact]
 		public void EditStoresTheFieldsOnOkOnly()
 		{
@@ -38,18 +33,18 @@ namespace PhidgetLauncher.Tests
 				ui.List.Items[0].Selected = true;
 				OnForm(f => f is ItemForm, form =>
 				{
-					shown = Find<TextBox>(form, "textBoxOptionStart").Text;
+					shown = Ui.Find<TextBox>(form, "textBoxOptionStart").Text;
 					// The file picker is cancelled; the tag's form must stay open for the edit.
 					OnForm(f => !(f is ItemForm || f is MainForm), picker => picker.Close());
-					Find<Button>(form, "buttonFileDialog1").PerformClick();
+					Ui.Find<Button>(form, "buttonFileDialog1").PerformClick();
 					OnForm(f => f == form, edited =>
 					{
-						Find<TextBox>(edited, "textBoxName").Text = "named";
-						Find<TextBox>(edited, "textBoxProgramStart").Text = "/bin/start";
-						Find<TextBox>(edited, "textBoxOptionStart").Text = "x&y";
-						Find<TextBox>(edited, "textBoxProgramEnd").Text = "/bin/end";
-						Find<TextBox>(edited, "textBoxOptionEnd").Text = "z";
-						Find<Button>(edited, "buttonOK").PerformClick();
+						Ui.Find<TextBox>(edited, "textBoxName").Text = "named";
+						Ui.Find<TextBox>(edited, "textBoxProgramStart").Text = "/bin/start";
+						Ui.Find<TextBox>(edited, "textBoxOptionStart").Text = "x&y";
+						Ui.Find<TextBox>(edited, "textBoxProgramEnd").Text = "/bin/end";
+						Ui.Find<TextBox>(edited, "textBoxOptionEnd").Text = "z";
+						Ui.Find<Button>(edited, "buttonOK").PerformClick();
 					});
 				});
 				Ui.Raise(ui.List, "OnDoubleClick", EventArgs.Empty);
@@ -64,8 +59,8 @@ namespace PhidgetLauncher.Tests
 
 				OnForm(f => f is ItemForm, form =>
 				{
-					Find<TextBox>(form, "textBoxName").Text = "dropped";
-					Find<Button>(form, "buttonCancel").PerformClick();
+					Ui.Find<TextBox>(form, "textBoxName").Text = "dropped";
+					Ui.Find<Button>(form, "buttonCancel").PerformClick();
 				});
 				Ui.Raise(ui.List, "OnDoubleClick", EventArgs.Empty);
 				Assert.Equal("named", item.name);

@@ -41,7 +41,12 @@ namespace PhidgetLauncher.Tests
 
 		public T Get<T>(string name) where T : Control
 		{
-			return (T)Form.Controls.Find(name, true)[0];
+			return Find<T>(Form, name);
+		}
+
+		public static T Find<T>(Form form, string name) where T : Control
+		{
+			return (T)form.Controls.Find(name, true)[0];
 		}
 
 		public ListView List { get { return Get<ListView>("listViewId"); } }
