@@ -101,10 +101,12 @@ namespace PhidgetLauncher
 				{
 					//ファイル名を返して成功を返す
 					fileName = openFileDialog.FileName;
+					openFileDialog.Dispose();
 					return true;
 				}
 			}
 
+			openFileDialog.Dispose();
 			return false;
 		}
 
@@ -132,10 +134,12 @@ namespace PhidgetLauncher
 				if(openFileDialog.FileNames.Length > 0)
 				{
 					fileNames = openFileDialog.FileNames;
+					openFileDialog.Dispose();
 					return true;
 				}
 			}
 
+			openFileDialog.Dispose();
 			return false;
 		}
 
@@ -166,10 +170,9 @@ namespace PhidgetLauncher
 			
 			if(LoadFileDialogOptions(ref fileNames))
 			{
-				// Each pick is prepended, so multiple files appear in reverse order ahead of any
-				// existing text, with a trailing delimiter when the box was empty.
-				foreach(string fileName in fileNames)
-					this.textBoxOptionStart.Text = fileName + Item.DELIMITER + this.textBoxOptionStart.Text;
+				// The picks go ahead of any existing text in the order picked; a trailing delimiter
+				// left by an empty box is removed.
+				this.textBoxOptionStart.Text = Regex.Replace(string.Join(Item.DELIMITER, fileNames) + Item.DELIMITER + this.textBoxOptionStart.Text, Item.DELIMITER + "$", "");
 
 				// FileNames is non-empty when this method returns true, so index 0 exists.
 				lastDirectory = Path.GetDirectoryName(fileNames[0]);
@@ -193,8 +196,7 @@ namespace PhidgetLauncher
 			
 			if(LoadFileDialogOptions(ref fileNames))
 			{
-				foreach(string fileName in fileNames)
-					this.textBoxOptionEnd.Text = fileName + Item.DELIMITER + this.textBoxOptionEnd.Text;
+				this.textBoxOptionEnd.Text = Regex.Replace(string.Join(Item.DELIMITER, fileNames) + Item.DELIMITER + this.textBoxOptionEnd.Text, Item.DELIMITER + "$", "");
 
 				lastDirectory = Path.GetDirectoryName(fileNames[0]);
 			}

@@ -171,6 +171,7 @@ namespace PhidgetLauncher
 				catch (InvalidOperationException)
 				{
 				}
+				if (extProcess != null) extProcess.Dispose();
 
 				// Processが停止してもThreadは生きている．
 				// 強制的にThreadを終了させる．
@@ -297,6 +298,7 @@ namespace PhidgetLauncher
 			}
 			catch(Exception e)
 			{
+				if (phidgetClient != null) phidgetClient.Close();
 				PrintError("" + e);
 				return false;
 			}
@@ -333,7 +335,8 @@ namespace PhidgetLauncher
 					string line = sr.ReadLine();
 					PrintDebug(line);
 					id = Parse(line);
-					CheckMatchId(id);
+					// Tag handling changes the form's controls, so it runs on the form's thread.
+					Invoke(new MethodInvoker(delegate { CheckMatchId(id); }));
 					// rxThreadInterval comes from setting.txt, default 100 ms, and limits how
 					// often lines are handled.
 					Thread.Sleep(rxThreadInterval);
@@ -821,9 +824,17 @@ namespace PhidgetLauncher
 
 		private void buttonConnect_Click(object sender, System.EventArgs e)
 		{
-			// IPAddress.Parse throws on an invalid address text here, since it is called outside
-			// Connect's try block.
-			if(!Connect(IPAddress.Parse(textBoxIp.Text), (int)numericUpDownPort.Value)) return;
+			IPAddress ip;
+			try
+			{
+				ip = IPAddress.Parse(textBoxIp.Text);
+			}
+			catch(FormatException ex)
+			{
+				PrintError("" + ex);
+				return;
+			}
+			if(!Connect(ip, (int)numericUpDownPort.Value)) return;
 			string msg = string.Format("PhidgetServerに接続しました.[{0}:{1}]", textBoxIp.Text, numericUpDownPort.Value.ToString());
 			PrintStatus(msg);
 			PrintMessage(msg);

@@ -27,7 +27,7 @@ namespace PhidgetLauncher.Tests
 		}
 
 		[Fact]
-		public void ConnectWithNothingListeningLogsAnError()
+		public void ConnectToABadAddressOrWithNothingListeningLogsAnError()
 		{
 			TcpListener closed = new TcpListener(IPAddress.Loopback, 0);
 			closed.Start();
@@ -35,6 +35,12 @@ namespace PhidgetLauncher.Tests
 			closed.Stop();
 			using (Ui ui = new Ui(""))
 			{
+				ui.Get<TextBox>("textBoxIp").Text = "localhost";
+				ui.Click("buttonConnect");
+				Assert.Contains("Error: ", ui.Log);
+				Assert.True(ui.Get<Button>("buttonConnect").Enabled);
+
+				ui.Get<TextBox>("textBoxIp").Text = "127.0.0.1";
 				ui.Get<NumericUpDown>("numericUpDownPort").Value = port;
 				ui.Click("buttonConnect");
 				Assert.Contains("Error: ", ui.Log);
@@ -48,6 +54,9 @@ namespace PhidgetLauncher.Tests
 		{
 			using (Ui ui = new Ui("5\tfive\t\t\t\t\n"))
 			{
+				Thread formThread = Thread.CurrentThread;
+				bool fromOtherThread = false;
+				ui.Get<Button>("buttonRegister").EnabledChanged += delegate { fromOtherThread |= Thread.CurrentThread != formThread; };
 				ui.Connect();
 				ui.Send("In,RFID,9", "9");
 				Assert.True(ui.Get<Button>("buttonRegister").Enabled);
@@ -61,6 +70,7 @@ namespace PhidgetLauncher.Tests
 				Assert.Equal(Color.Red, ui.List.Items[0].ForeColor);
 				ui.Send("In,RFID,0", "No Card");
 				Assert.Equal(Color.Black, ui.List.Items[0].ForeColor);
+				Assert.False(fromOtherThread, "tags are handled on the form's thread");
 			}
 		}
 
