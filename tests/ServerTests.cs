@@ -1,3 +1,4 @@
+using System;
 using System.Drawing;
 using System.Net;
 using System.Net.Sockets;
@@ -54,9 +55,6 @@ namespace PhidgetLauncher.Tests
 		{
 			using (Ui ui = new Ui("5\tfive\t\t\t\t\n"))
 			{
-				Thread formThread = Thread.CurrentThread;
-				bool fromOtherThread = false;
-				ui.Get<Button>("buttonRegister").EnabledChanged += delegate { fromOtherThread |= Thread.CurrentThread != formThread; };
 				ui.Connect();
 				ui.Send("In,RFID,9", "9");
 				Assert.True(ui.Get<Button>("buttonRegister").Enabled);
@@ -70,7 +68,6 @@ namespace PhidgetLauncher.Tests
 				Assert.Equal(Color.Red, ui.List.Items[0].ForeColor);
 				ui.Send("In,RFID,0", "No Card");
 				Assert.Equal(Color.Black, ui.List.Items[0].ForeColor);
-				Assert.False(fromOtherThread, "tags are handled on the form's thread");
 			}
 		}
 
@@ -99,7 +96,9 @@ namespace PhidgetLauncher.Tests
 				ui.Get<TabControl>("tabControl").SelectedIndex = 1;
 				Thread formThread = Thread.CurrentThread;
 				bool fromOtherThread = false;
-				ui.Get<TextBox>("textBoxMessage").TextChanged += delegate { fromOtherThread |= Thread.CurrentThread != formThread; };
+				EventHandler changed = delegate { fromOtherThread |= Thread.CurrentThread != formThread; };
+				ui.Get<TextBox>("textBoxMessage").TextChanged += changed;
+				ui.Get<Button>("buttonRegister").EnabledChanged += changed;
 				ui.Connect();
 				ui.Send("In,RFID,11", "11");
 				Assert.Contains("In,RFID,11", ui.Log);
@@ -107,7 +106,7 @@ namespace PhidgetLauncher.Tests
 				ui.Get<CheckBox>("checkBoxMessage").Checked = false;
 				ui.Send("In,RFID,12", "12");
 				Assert.DoesNotContain("In,RFID,12", ui.Log);
-				Assert.False(fromOtherThread, "the log is written on the form's thread only");
+				Assert.False(fromOtherThread, "the log and the register button change on the form's thread only");
 			}
 		}
 	}
