@@ -726,33 +726,31 @@ namespace PhidgetLauncher
 			// Registers the tag now on the reader; registration is refused if the id is already in
 			// the list.
 			string id = GetCurrentId().ToString();
-			bool tmp = false;
+			bool registered = false;
 			foreach(ListViewItem item in listViewId.Items)
 			{
 				if(item.SubItems[0].Text == id)
 				{
-					tmp = true;
+					registered = true;
 					break;
 				}
 			}
-			if(tmp) 
+			if(registered) 
 			{
 				string msg = "Error: IDは既に登録済みです．";
 				PrintMessage(msg);
 				PrintStatus(msg);
 			}
-			else	// tmp == false
+			else	// registered == false
 			{
-				string keyId = id;
-			
 				string msg = "IDを登録しました．";
 				PrintMessage(msg);
 				PrintStatus(msg);
 		
-				if(!itemHolder.ContainsKey(keyId))
+				if(!itemHolder.ContainsKey(id))
 				{
-					Item item = new Item(keyId,"","","","","");
-					itemHolder.Add(keyId, item);
+					Item item = new Item(id,"","","","","");
+					itemHolder.Add(id, item);
 				}
 
 				// A single row with an empty id is taken as a placeholder and replaced instead of
