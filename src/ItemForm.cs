@@ -45,7 +45,7 @@ namespace PhidgetLauncher
 			this.item = item;
 
 			//Itemクラスから呼び出し
-			this.textBoxId.Text = item.id.ToString();
+			this.textBoxId.Text = item.id;
 			this.textBoxName.Text = item.name;
 			this.textBoxProgramStart.Text = item.programStart;
 			this.textBoxProgramEnd.Text = item.programEnd;

@@ -715,7 +715,7 @@ namespace PhidgetLauncher
 			lock(this)
 			{
 				if(currentId=="0") textBoxId.Text = "No Card";
-				else textBoxId.Text = currentId.ToString();
+				else textBoxId.Text = currentId;
 			}
 			textBoxId.Update();
 		}
@@ -725,7 +725,7 @@ namespace PhidgetLauncher
 		{
 			// Registers the tag now on the reader; registration is refused if the id is already in
 			// the list.
-			string id = GetCurrentId().ToString();
+			string id = GetCurrentId();
 			bool registered = false;
 			foreach(ListViewItem item in listViewId.Items)
 			{
@@ -786,7 +786,7 @@ namespace PhidgetLauncher
 				// ItemForm edits the item in place, so only a new item needs adding to itemHolder.
 				if(itemHolder.ContainsKey(key)) itemHolder[key] = item;
 				else itemHolder.Add(key, item);
-				listViewId.SelectedItems[0].SubItems[1].Text =  item.name.ToString();
+				listViewId.SelectedItems[0].SubItems[1].Text =  item.name;
 			}
 			itemForm.Dispose();
 		}
@@ -815,7 +815,7 @@ namespace PhidgetLauncher
 				// "0" resets every row to black; otherwise only the matching row turns red, and
 				// earlier red rows stay red.
 				if(id=="0") item.ForeColor = Color.Black;
-				else if(item.SubItems[0].Text==id.ToString())
+				else if(item.SubItems[0].Text==id)
 					item.ForeColor = Color.Red;
 			}
 		}
@@ -833,7 +833,7 @@ namespace PhidgetLauncher
 				return;
 			}
 			if(!Connect(ip, (int)numericUpDownPort.Value)) return;
-			string msg = string.Format("PhidgetServerに接続しました.[{0}:{1}]", textBoxIp.Text, numericUpDownPort.Value.ToString());
+			string msg = string.Format("PhidgetServerに接続しました.[{0}:{1}]", textBoxIp.Text, numericUpDownPort.Value);
 			PrintStatus(msg);
 			PrintMessage(msg);
 			StartThread();
@@ -846,7 +846,7 @@ namespace PhidgetLauncher
 		{
 			StopThread();
 			if(phidgetClient!=null) phidgetClient.Close();
-			string msg = string.Format("PhidgetServerから切断しました");
+			string msg = "PhidgetServerから切断しました";
 			PrintStatus(msg);
 			PrintMessage(msg);
 
@@ -992,10 +992,10 @@ namespace PhidgetLauncher
 
 					if(listViewId.Items.Count == 1 && listViewId.Items[0].SubItems[0].Text=="")
 					{
-						string[] added = { id.ToString(), "" };
+						string[] added = { id, "" };
 						listViewId.Items[0] = new ListViewItem(added);
 					}else{
-						string[] added = { id.ToString(), name.ToString() };
+						string[] added = { id, name };
 						listViewId.Items.Add(new ListViewItem(added));
 					}
 				}
