@@ -27,7 +27,7 @@ namespace PhidgetLauncher
 			//該当するオプションを '&' を区切り文字にして分割して配列に格納
 			this.optionsStart = optionStart.Split(DELIMITER.ToCharArray());
 			// Split never returns null; an empty string yields one empty element.
-			this.optionsEnd = optionEnd.Split(DELIMITER.ToCharArray());;
+			this.optionsEnd = optionEnd.Split(DELIMITER.ToCharArray());
 		}
 	}
 }

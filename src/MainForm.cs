@@ -943,14 +943,14 @@ namespace PhidgetLauncher
 					string optEnd = null;
 
 					foreach (string option in item.optionsStart)
-						optStart = optStart + "&" + option;
+						optStart = optStart + Item.DELIMITER + option;
 					foreach (string option in item.optionsEnd)
-						optEnd = optEnd + "&" + option;
+						optEnd = optEnd + Item.DELIMITER + option;
 					
 					// Strips the leading "&" added before the first option; LoadItems gives these
 					// strings back to the Item constructor.
-					optStart = Regex.Replace(optStart, @"^&", "");
-					optEnd = Regex.Replace(optEnd, @"^&", "");
+					optStart = Regex.Replace(optStart, "^" + Item.DELIMITER, "");
+					optEnd = Regex.Replace(optEnd, "^" + Item.DELIMITER, "");
 
 					string line = string.Format("{0}\t{1}\t{2}\t{3}\t{4}\t{5}", 
 						item.id, item.name, item.programStart, optStart, 
