@@ -3,8 +3,8 @@ using System;
 namespace PhidgetLauncher
 {
 	/// <summary>
-	/// One tag's settings; the option arrays are kept split on DELIMITER and rejoined only for
-	/// display.
+	/// One tag's settings; the option arrays are kept split on DELIMITER and rejoined for display
+	/// and for items.txt.
 	/// </summary>
 	public class Item
 	{
