@@ -660,11 +660,13 @@ namespace PhidgetLauncher
 		}
 		public void PrintMessage(string m, params object[] args)
 		{
-			// From another thread, Invoke runs this again on the UI thread; without the window's
-			// handle (from the constructor, or once the window is closed) the log is written here.
+			// From another thread, BeginInvoke runs this again on the UI thread without waiting, as
+			// a receive thread stopped while the window closes would wait for ever; without the
+			// window's handle (from the constructor, or once the window is closed) the log is
+			// written here.
 			if(InvokeRequired && IsHandleCreated)
 			{
-				Invoke(new MethodInvoker(delegate { PrintMessage(m, args); }));
+				BeginInvoke(new MethodInvoker(delegate { PrintMessage(m, args); }));
 				return;
 			}
 			message = string.Format(m, args);
