@@ -23,6 +23,12 @@ namespace PhidgetLauncher.Tests
 			timer.Start();
 		}
 
+		static bool Listed(Control c)
+		{
+			ListView list = c as ListView;
+			return list != null && list.Items.Count > 0 || c.Controls.Cast<Control>().Any(Listed);
+		}
+
 		[Fact]
 		public void EditStoresTheFieldsOnOkOnly()
 		{
@@ -34,8 +40,9 @@ namespace PhidgetLauncher.Tests
 				OnForm(f => f is ItemForm, form =>
 				{
 					shown = Ui.Find<TextBox>(form, "textBoxOptionStart").Text;
-					// The file picker is cancelled; the tag's form must stay open for the edit.
-					OnForm(f => !(f is ItemForm || f is MainForm), picker => picker.Close());
+					// The file picker is cancelled once it lists its folder, as Mono's listing thread
+					// ends the program if the picker closes first; the tag's form must stay open.
+					OnForm(f => !(f is ItemForm || f is MainForm) && Listed(f), picker => picker.Close());
 					Ui.Find<Button>(form, "buttonFileDialog1").PerformClick();
 					OnForm(f => f == form, edited =>
 					{
